@@ -1037,7 +1037,7 @@ VALUES (@TxId, @FromAcc, @ToAcc, @FromAmt, @ToAmt, @Rate)";
         /// Flattens a transaction into one tuple for the edit form. Entry fields are null for
         /// transfers and transfer fields are null for income and expense.
         /// </summary>
-        public (string Type, int? AccountId, int? CategoryId, decimal Amount, string? Description, string? ReferenceNo, DateTime Date, int? FromAccId, int? ToAccId, decimal? FromAmt, decimal? ToAmt, decimal? Rate) GetTransactionDetailsForEdit(int txId)
+        public (string Type, int? AcctId, int? CatId, decimal Amt, string? Desc, string? Ref, DateTime Date, int? FromAcctId, int? ToAcctId, decimal? FromAmt, decimal? ToAmt, decimal? Rate) GetTransactionDetailsForEdit(int txId)
         {
             using var conn = GetConnection();
             using var cmd = conn.CreateCommand();

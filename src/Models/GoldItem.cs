@@ -69,4 +69,21 @@ namespace PersonalFinanceManager.Models
         public decimal UnrealizedProfitLoss => EstimatedCurrentMarketValue - TotalPurchaseCost;
         public int TotalAssetItemsCount { get; set; }
     }
+
+    public class GoldAssetItem
+    {
+        public int GoldAssetId { get; set; }
+        public int AssetId { get; set; }
+        public string AssetName { get; set; } = string.Empty;
+        public string AssetType { get; set; } = string.Empty;
+        public int Purity { get; set; }
+        public decimal Weight { get; set; }
+        public int CurrencyId { get; set; }
+        public string Notes { get; set; } = string.Empty;
+        public string CreatedAt { get; set; } = string.Empty;
+
+        // Display properties
+        public string CurrencyCode { get; set; } = string.Empty;
+        public string CurrencySymbol { get; set; } = string.Empty;
+    }
 }

@@ -47,9 +47,12 @@ namespace PersonalFinanceManager.Views
                     // id.
                     var filterAcctList = new List<FinancialAccount> { new FinancialAccount() { AccountId = 0, AccountName = "جميع الحسابات" } };
                     filterAcctList.AddRange(accounts);
+                    // The new list holds new objects, so WPF drops the selection: the chosen id is
+                    // set back, and the first entry is picked only when there is none (or the
+                    // account is gone), so a user's account choice survives a reload.
+                    object? chosenAcctId = CmbFilterAccount.SelectedValue;
                     CmbFilterAccount.ItemsSource = filterAcctList;
-                    // Only picks the first entry when nothing is selected, so a user's account
-                    // choice survives a reload.
+                    CmbFilterAccount.SelectedValue = chosenAcctId;
                     if (CmbFilterAccount.SelectedIndex < 0) CmbFilterAccount.SelectedIndex = 0;
                     _isInitializingFilters = false;
                 }
