@@ -507,6 +507,8 @@ ORDER BY t.TransactionDate ASC, t.TransactionId ASC";
                     string catName = reader.GetString(4);
                     decimal inflow = 0m, outflow = 0m;
                     string typeArab = "";
+                    string cCode = reader.IsDBNull(13) ? "" : reader.GetString(13);
+                    string cSym = reader.IsDBNull(14) ? "" : reader.GetString(14);
 
                     // Income and expense rows are classed by the entry's own type, with the
                     // header's type used only when the entry is missing. Any other header type,
@@ -541,8 +543,11 @@ ORDER BY t.TransactionDate ASC, t.TransactionId ASC";
                         if (toId == accountId)
                         {
                             // The receiving side uses ToAmount, which can differ from FromAmount
-                            // when the transfer is between currencies.
+                            // when the transfer is between currencies, so the line takes the
+                            // receiving account's currency.
                             inflow = reader.IsDBNull(10) ? 0 : reader.GetDecimal(10);
+                            cCode = acc.CurrencyCode;
+                            cSym = acc.CurrencySymbol ?? "";
                             typeArab = "تحويل وارد";
                             desc = string.IsNullOrWhiteSpace(desc) ? $"تحويل وارد من {fromName}" : $"{desc} (من {fromName})";
                         }
@@ -553,9 +558,6 @@ ORDER BY t.TransactionDate ASC, t.TransactionId ASC";
                             desc = string.IsNullOrWhiteSpace(desc) ? $"تحويل صادر إلى {toName}" : $"{desc} (إلى {toName})";
                         }
                     }
-
-                    string cCode = reader.IsDBNull(13) ? "" : reader.GetString(13);
-                    string cSym = reader.IsDBNull(14) ? "" : reader.GetString(14);
 
                     lines.Add(new Models.StatementLineItem
                     {

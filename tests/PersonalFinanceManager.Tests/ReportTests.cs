@@ -38,7 +38,9 @@ public class ReportTests : TestDatabase
         Assert.Equal(("USD", 1200m, 0m, 170m, 1030m), (usd.CurrencyCode, usd.InitialBalance, usd.TotalInflows, usd.TotalOutflows, usd.FinalClosingBalance));
 
         var cash = Repo.GetAccountStatement(_cash, Day(1, 1), Day(1, 31));
-        Assert.Equal(("تحويل وارد", 375m, 425m), (cash.Lines.Single().TypeArabic, cash.Lines.Single().Inflow, cash.FinalClosingBalance));
+        Assert.Equal(("تحويل وارد", 375m, "SAR", 425m), (cash.Lines.Single().TypeArabic, cash.Lines.Single().Inflow, cash.Lines.Single().CurrencyCode, cash.FinalClosingBalance));
+        var sar = cash.CurrencySummaries.Single();
+        Assert.Equal(("SAR", 375m, 425m), (sar.CurrencyCode, sar.TotalInflows, sar.FinalClosingBalance));
         var card = Repo.GetAccountStatement(_card);
         Assert.Equal($"{-300m:N2} (دائن)", card.FormattedClosingBalance);
     }
