@@ -18,20 +18,14 @@ public class ExcelExportTests : TestDatabase
     {
         Repo.AddCurrency("USD", "دولار", "$");
         int usd = Repo.GetCurrencies().Single().CurrencyId;
-        Repo.AddAccount("محفظة", "Cash", usd, 1000m, null);
-        Repo.AddAccount("بنك", "Bank", usd, -300m, null);
-        _wallet = Repo.GetAccounts().Single(a => a.AccountName == "محفظة").AccountId;
-        int bank = Repo.GetAccounts().Single(a => a.AccountName == "بنك").AccountId;
+        _wallet = Account("محفظة", usd, 1000m);
+        int bank = Account("بنك", usd, -300m);
+        int salary = Category("راتب", "Income"), food = Category("طعام", "Expense"), transport = Category("مواصلات", "Expense");
 
-        Repo.AddCategory("راتب", "Income", "💰");
-        Repo.AddCategory("طعام", "Expense", "🍔");
-        Repo.AddCategory("مواصلات", "Expense", "🚌");
-        int Cat(string name) => Repo.GetCategories().Single(c => c.CategoryName == name).CategoryId;
-
-        Repo.AddIncomeOrExpenseTransaction("Income", _wallet, Cat("راتب"), 500m, "راتب يناير", null, new DateTime(2024, 1, 10));
-        Repo.AddIncomeOrExpenseTransaction("Expense", _wallet, Cat("طعام"), 200m, "غداء", null, new DateTime(2024, 1, 15));
+        Repo.AddIncomeOrExpenseTransaction("Income", _wallet, salary, 500m, "راتب يناير", null, new DateTime(2024, 1, 10));
+        Repo.AddIncomeOrExpenseTransaction("Expense", _wallet, food, 200m, "غداء", null, new DateTime(2024, 1, 15));
         Repo.AddTransferTransaction(_wallet, bank, 100m, 100m, 1m, "تحويل للبنك", new DateTime(2024, 1, 20));
-        Repo.AddIncomeOrExpenseTransaction("Expense", bank, Cat("مواصلات"), 50m, "أجرة", null, new DateTime(2024, 1, 25));
+        Repo.AddIncomeOrExpenseTransaction("Expense", bank, transport, 50m, "أجرة", null, new DateTime(2024, 1, 25));
     }
 
     [Fact]
