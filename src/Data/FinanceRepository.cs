@@ -375,15 +375,15 @@ WHERE TransactionId IN (
                 accounts = accounts.Where(a => a.CurrencyId == currencyId.Value).ToList();
             }
 
-            // With accountId <= 0 this takes the first account in the filtered list as the header
-            // account. Its OpeningBalance then becomes the starting balance for a statement that
-            // covers all accounts.
+            // With accountId <= 0 the statement covers every account in the filtered list, and
+            // its starting balance is the sum of their starting balances (worked out with the
+            // per-currency summaries below).
             var acc = accountId > 0
                 ? accounts.FirstOrDefault(a => a.AccountId == accountId) 
-                : accounts.FirstOrDefault();
+                : null;
 
-            // Falls back to a placeholder account when nothing matches, for example an unknown id
-            // or a currency with no accounts. Its OpeningBalance is 0.
+            // Falls back to a placeholder account for all accounts or when nothing matches, for
+            // example an unknown id or a currency with no accounts. Its OpeningBalance is 0.
             if (acc == null)
             {
                 acc = new FinancialAccount { AccountName = "جميع الحسابات", CurrencyCode = "متعدد" };
@@ -537,17 +537,34 @@ ORDER BY t.TransactionDate ASC, t.TransactionId ASC";
                         string fromName = reader.IsDBNull(11) ? "" : reader.GetString(11);
                         string toName = reader.IsDBNull(12) ? "" : reader.GetString(12);
 
-                        // When accountId is 0, toId is never 0 for a real transfer, so every
-                        // transfer lands in the outflow branch with FromAmount. In an all-accounts
-                        // statement, transfers only reduce the total.
-                        if (toId == accountId)
+                        // A single-account statement takes that account's side. An all-accounts
+                        // statement gives an outgoing line when the sender is among its accounts
+                        // and an incoming line when the receiver is, so both when both are.
+                        var toAcc = accountId > 0
+                            ? (toId == accountId ? acc : null)
+                            : accounts.FirstOrDefault(a => a.AccountId == toId);
+                        if (toAcc != null && accountId <= 0 && accounts.Any(a => a.AccountId == fromId))
+                        {
+                            lines.Add(new Models.StatementLineItem
+                            {
+                                TransactionId = txId,
+                                Date = dateStr,
+                                TypeArabic = "تحويل صادر",
+                                Description = string.IsNullOrWhiteSpace(desc) ? $"تحويل صادر إلى {toName}" : $"{desc} (إلى {toName})",
+                                CategoryName = catName,
+                                Outflow = reader.IsDBNull(9) ? 0 : reader.GetDecimal(9),
+                                CurrencyCode = cCode,
+                                CurrencySymbol = cSym
+                            });
+                        }
+                        if (toAcc != null)
                         {
                             // The receiving side uses ToAmount, which can differ from FromAmount
                             // when the transfer is between currencies, so the line takes the
                             // receiving account's currency.
                             inflow = reader.IsDBNull(10) ? 0 : reader.GetDecimal(10);
-                            cCode = acc.CurrencyCode;
-                            cSym = acc.CurrencySymbol ?? "";
+                            cCode = toAcc.CurrencyCode;
+                            cSym = toAcc.CurrencySymbol ?? "";
                             typeArab = "تحويل وارد";
                             desc = string.IsNullOrWhiteSpace(desc) ? $"تحويل وارد من {fromName}" : $"{desc} (من {fromName})";
                         }
@@ -572,20 +589,6 @@ ORDER BY t.TransactionDate ASC, t.TransactionId ASC";
                         CurrencySymbol = cSym
                     });
                 }
-            }
-
-            // The running balance is worked out in memory after every line is read, so it depends
-            // entirely on the order the query returned.
-            decimal running = initialBalance;
-            decimal totalIn = 0m, totalOut = 0m;
-            foreach (var line in lines)
-            {
-                // Each line moves the balance by inflow − outflow. Example: start 670, line in
-                // 100, next out 40 gives running balances of 770, then 730.
-                running += (line.Inflow - line.Outflow);
-                line.RunningBalance = running;
-                totalIn += line.Inflow;
-                totalOut += line.Outflow;
             }
 
             // Per-currency totals are built from the account list rather than the header account.
@@ -667,6 +670,21 @@ WHERE tr.FromAccountId = @AccountId AND t.TransactionDate < @FromDate";
                     TotalOutflows = subOut,
                     FinalClosingBalance = subFinal
                 });
+                if (accountId <= 0) initialBalance += sumInitial;
+            }
+
+            // The running balance is worked out in memory after every line is read, so it depends
+            // entirely on the order the query returned.
+            decimal running = initialBalance;
+            decimal totalIn = 0m, totalOut = 0m;
+            foreach (var line in lines)
+            {
+                // Each line moves the balance by inflow − outflow. Example: start 670, line in
+                // 100, next out 40 gives running balances of 770, then 730.
+                running += (line.Inflow - line.Outflow);
+                line.RunningBalance = running;
+                totalIn += line.Inflow;
+                totalOut += line.Outflow;
             }
 
             return new AccountStatementReport

@@ -46,16 +46,6 @@ public class ReportTests : TestDatabase
     }
 
     [Fact]
-    public void AllAccountStatementsSumOpeningBalancesPerCurrency()
-    {
-        var r = Repo.GetAccountStatement(0);
-
-        Assert.Equal(6, r.Lines.Count);
-        Assert.Equal(700m, r.CurrencySummaries.Single(s => s.CurrencyCode == "USD").InitialBalance);
-        Assert.Equal(50m, r.CurrencySummaries.Single(s => s.CurrencyCode == "SAR").InitialBalance);
-    }
-
-    [Fact]
     public void FinalBalanceSummarySplitsDebitAndCredit()
     {
         var r = Repo.GetAccountSummaryReport(reportMode: "FinalBalances");
@@ -90,5 +80,36 @@ public class ReportTests : TestDatabase
         var expenses = Repo.GetCategoryStatisticsReport(Day(1, 1), Day(1, 31), _bank, "Expense");
         Assert.Equal(new[] { "Food", "Transport" }, expenses.Lines.Select(l => l.CategoryName));
         Assert.Equal((0m, 70m, "Bank", "مصروفات فقط"), (expenses.TotalIncome, expenses.TotalExpense, expenses.FilterAccountName, expenses.FilterTypeName));
+    }
+}
+
+public class AllAccountsStatementTests : TestDatabase
+{
+    [Fact]
+    public void AllAccountsStartFromEveryAccountAndShowBothSidesOfATransfer()
+    {
+        int sar = Currency("SAR"), usd = Currency("USD");
+        int a = Account("A", sar, 1000m), b = Account("B", sar, 200m), c = Account("C", usd, 50m);
+        Repo.AddIncomeOrExpenseTransaction("Income", a, Category("Salary", "Income"), 5000m, null, null, Day(11, 1));
+        Repo.AddIncomeOrExpenseTransaction("Expense", a, Category("Food", "Expense"), 150m, null, null, Day(11, 3));
+        Repo.AddTransferTransaction(a, b, 400m, 400m, 1m, null, Day(11, 5));
+        Repo.AddTransferTransaction(a, c, 375m, 100m, 0.2667m, null, Day(11, 6));
+
+        var all = Repo.GetAccountStatement(0);
+        Assert.Equal("جميع الحسابات", all.Account.AccountName);
+        var s = all.CurrencySummaries.Single(x => x.CurrencyCode == "SAR");
+        var u = all.CurrencySummaries.Single(x => x.CurrencyCode == "USD");
+        Assert.Equal((1200m, 5400m, 925m, 5675m), (s.InitialBalance, s.TotalInflows, s.TotalOutflows, s.FinalClosingBalance));
+        Assert.Equal((50m, 100m, 0m, 150m), (u.InitialBalance, u.TotalInflows, u.TotalOutflows, u.FinalClosingBalance));
+
+        var sarOnly = Repo.GetAccountStatement(0, currencyId: sar);
+        Assert.Equal((1200m, 5675m), (sarOnly.InitialBalanceAtStart, sarOnly.FinalClosingBalance));
+
+        var usdOnly = Repo.GetAccountStatement(0, currencyId: usd);
+        var line = usdOnly.Lines.Single();
+        Assert.Equal((50m, "تحويل وارد", 100m, "USD", 150m), (usdOnly.InitialBalanceAtStart, line.TypeArabic, line.Inflow, line.CurrencyCode, usdOnly.FinalClosingBalance));
+
+        var fromFifth = Repo.GetAccountStatement(0, Day(11, 5), null, sar);
+        Assert.Equal((6050m, 5675m), (fromFifth.InitialBalanceAtStart, fromFifth.FinalClosingBalance));
     }
 }
