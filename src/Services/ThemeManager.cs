@@ -40,6 +40,7 @@ namespace PersonalFinanceManager.Services
             resources["TextMainBrush"] = CreateBrush(IsDarkMode ? "#EEEEEE" : "#212121");
             resources["IncomeBrush"] = CreateBrush(IsDarkMode ? "#81C784" : "#2E7D32");
             resources["ExpenseBrush"] = CreateBrush(IsDarkMode ? "#E57373" : "#C62828");
+            resources["PanelBackgroundBrush"] = CreateBrush(IsDarkMode ? "#2D2D2D" : "#FFFFFF");
         }
 
         private static SolidColorBrush CreateBrush(string hex)
