@@ -31,9 +31,11 @@ namespace PersonalFinanceManager.Views
                     new FinancialAccount { AccountId = 0, AccountName = "جميع الحسابات" }
                 };
                 accounts.AddRange(_repo.GetAccounts());
+                // The new list holds new objects, so WPF drops the selection: the chosen id is set
+                // back, and only when there is none (or it is gone) does the "all" entry take over.
+                object? chosenAccountId = CmbStatementAccount.SelectedValue;
                 CmbStatementAccount.ItemsSource = accounts;
-                // Keeps the user's choice when the view reloads; only a fresh list with nothing
-                // selected falls back to the "all" entry.
+                CmbStatementAccount.SelectedValue = chosenAccountId;
                 if (CmbStatementAccount.SelectedIndex < 0)
                 {
                     CmbStatementAccount.SelectedIndex = 0;
@@ -45,7 +47,9 @@ namespace PersonalFinanceManager.Views
                     new Currency { CurrencyId = 0, Code = "الكل", Name = "جميع العملات", Symbol = "💱" }
                 };
                 currencies.AddRange(_repo.GetCurrencies());
+                object? chosenCurrencyId = CmbStatementCurrency.SelectedValue;
                 CmbStatementCurrency.ItemsSource = currencies;
+                CmbStatementCurrency.SelectedValue = chosenCurrencyId;
                 if (CmbStatementCurrency.SelectedIndex < 0)
                 {
                     CmbStatementCurrency.SelectedIndex = 0;
@@ -246,15 +250,15 @@ namespace PersonalFinanceManager.Views
                 }
                 else
                 {
-                    // The summary field holds whichever summary mode ran last, so after switching
-                    // modes without regenerating, the export may write the other mode's data.
+                    // The summary field holds whichever summary mode ran last, so the exporter and
+                    // file name follow that report's own mode, not the report-type box.
                     if (_currentSummaryReport == null || (_currentSummaryReport.FinalBalanceLines.Count == 0 && _currentSummaryReport.MovementLines.Count == 0))
                     {
                         MessageBox.Show("لا يوجد بيانات إجمالية لتصديرها إلى Excel", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Warning);
                         return;
                     }
 
-                    string reportName = mode == "FinalBalances" ? "تقرير_الأرصدة_النهائية" : "تقرير_الأرصدة_مع_الحركة";
+                    string reportName = _currentSummaryReport.ReportMode == "FinalBalances" ? "تقرير_الأرصدة_النهائية" : "تقرير_الأرصدة_مع_الحركة";
                     string defaultFileName = $"{reportName}_{DateTime.Now:yyyyMMdd}.xlsx";
                     var sfd = new Microsoft.Win32.SaveFileDialog
                     {
@@ -265,7 +269,7 @@ namespace PersonalFinanceManager.Views
 
                     if (sfd.ShowDialog() == true)
                     {
-                        if (mode == "FinalBalances")
+                        if (_currentSummaryReport.ReportMode == "FinalBalances")
                             PersonalFinanceManager.Services.ExcelExportHelper.ExportSummaryBalancesToXlsx(_currentSummaryReport, sfd.FileName);
                         else
                             PersonalFinanceManager.Services.ExcelExportHelper.ExportSummaryMovementsToXlsx(_currentSummaryReport, sfd.FileName);

@@ -31,15 +31,19 @@ namespace PersonalFinanceManager.Views
                 // to a null filter.
                 var accounts = new List<FinancialAccount> { new FinancialAccount { AccountId = 0, AccountName = "جميع الحسابات" } };
                 accounts.AddRange(_repo.GetAccounts());
+                // The new list holds new objects, so WPF drops the selection: the chosen id is set
+                // back, so returning to the screen keeps the user's filters.
+                object? chosenAccountId = CmbStatsAccount.SelectedValue;
                 CmbStatsAccount.ItemsSource = accounts;
-                // An existing selection is kept when the view reloads, so returning to the screen
-                // keeps the user's filters.
+                CmbStatsAccount.SelectedValue = chosenAccountId;
                 if (CmbStatsAccount.SelectedIndex < 0) CmbStatsAccount.SelectedIndex = 0;
 
                 // Same sentinel as accounts: category id 0 means no category filter.
                 var categories = new List<Category> { new Category { CategoryId = 0, CategoryName = "جميع الفئات", Icon = "📂" } };
                 categories.AddRange(_repo.GetCategories(null));
+                object? chosenCategoryId = CmbStatsCategory.SelectedValue;
                 CmbStatsCategory.ItemsSource = categories;
+                CmbStatsCategory.SelectedValue = chosenCategoryId;
                 if (CmbStatsCategory.SelectedIndex < 0) CmbStatsCategory.SelectedIndex = 0;
 
                 // The default range runs from the first of the current month to now; existing
