@@ -208,6 +208,10 @@ namespace PersonalFinanceManager.Views
                     TxtCurrSymbol2.Text = "";
                     TxtCurrSymbol3.Text = "";
                     TxtCurrSymbol4.Text = "";
+                    // The balance cards go back to their default colour, so a detailed run's sign
+                    // colour does not stay on a summary figure.
+                    TxtInitialBalance.ClearValue(TextBlock.ForegroundProperty);
+                    TxtClosingBalance.ClearValue(TextBlock.ForegroundProperty);
                 }
             }
             catch (Exception ex)
