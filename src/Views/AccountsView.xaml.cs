@@ -180,7 +180,7 @@ namespace PersonalFinanceManager.Views
 
         private void BtnPresetColor_Click(object sender, RoutedEventArgs e)
         {
-            if (sender is Button btn && btn.Tag as string is string hex)
+            if (sender is Button btn && btn.Tag is string hex)
             {
                 TxtColorHex.Text = hex;
             }

@@ -26,8 +26,7 @@ namespace PersonalFinanceManager.Views
         {
             try
             {
-                var budgetsList = _repo.GetBudgets();
-                IcBudgetsGrid.ItemsSource = budgetsList;
+                IcBudgetsGrid.ItemsSource = _repo.GetBudgets();
 
                 var currencies = _repo.GetCurrencies();
                 CmbBudgetCurrency.ItemsSource = currencies;
@@ -36,8 +35,7 @@ namespace PersonalFinanceManager.Views
                 if (currencies.Count > 0) CmbBudgetCurrency.SelectedIndex = 0;
 
                 // Only expense categories can be assigned to a budget
-                var categories = _repo.GetCategories("Expense");
-                LbCategories.ItemsSource = categories;
+                LbCategories.ItemsSource = _repo.GetCategories("Expense");
             }
             catch (Exception ex)
             {

@@ -98,8 +98,7 @@ namespace PersonalFinanceManager.Views
                 );
             }
 
-            var list = filtered.ToList();
-            DgDebts.ItemsSource = list;
+            DgDebts.ItemsSource = filtered.ToList();
 
             // تحديث إحصائيات المبالغ المستحقة التحصيل مقابل المستحقة الدفع
             decimal totalReceivables = _allDebts.Where(d => d.DebtType == "Receivable").Sum(d => d.RemainingAmount);

@@ -156,8 +156,7 @@ namespace PersonalFinanceManager.Views
                 TxtAssetNotes.Text = asset.Notes;
 
                 // Set asset type
-                int typeIndex = asset.AssetType == "Jewelry" ? 1 : 0;
-                CmbAssetType.SelectedIndex = typeIndex;
+                CmbAssetType.SelectedIndex = asset.AssetType == "Jewelry" ? 1 : 0;
 
                 // Set purity
                 string puritySearch = asset.Purity.ToString();
