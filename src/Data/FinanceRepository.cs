@@ -403,19 +403,19 @@ WHERE TransactionId IN (
             // Calculate initial balance up to FromDate
             if (fromDate.HasValue && accountId > 0)
             {
-                using var cmd0 = conn.CreateCommand();
-                cmd0.CommandText = @"
+                using var cmdPriorEntries = conn.CreateCommand();
+                cmdPriorEntries.CommandText = @"
 SELECT 
     COALESCE(SUM(CASE WHEN te.EntryType = 'Income' THEN te.Amount ELSE 0 END), 0) -
     COALESCE(SUM(CASE WHEN te.EntryType = 'Expense' THEN te.Amount ELSE 0 END), 0)
 FROM TransactionEntries te
 INNER JOIN Transactions t ON te.TransactionId = t.TransactionId
 WHERE te.AccountId = @AccountId AND t.TransactionDate < @FromDate";
-                cmd0.Parameters.AddWithValue("@AccountId", accountId);
+                cmdPriorEntries.Parameters.AddWithValue("@AccountId", accountId);
                 // A strict less-than against fromDate at 00:00:00 counts everything up to the end
                 // of the day before.
-                cmd0.Parameters.AddWithValue("@FromDate", from);
-                decimal priorEntries = Convert.ToDecimal(cmd0.ExecuteScalar());
+                cmdPriorEntries.Parameters.AddWithValue("@FromDate", from);
+                decimal priorEntries = Convert.ToDecimal(cmdPriorEntries.ExecuteScalar());
 
                 using var cmdTrInDate = conn.CreateCommand();
                 cmdTrInDate.CommandText = @"
@@ -617,38 +617,38 @@ ORDER BY t.TransactionDate ASC, t.TransactionId ASC";
                 {
                     foreach (var a in g)
                     {
-                        using var cmdA = conn.CreateCommand();
-                        cmdA.CommandText = @"
+                        using var cmdPriorEntries = conn.CreateCommand();
+                        cmdPriorEntries.CommandText = @"
 SELECT 
     COALESCE(SUM(CASE WHEN te.EntryType = 'Income' THEN te.Amount ELSE 0 END), 0) -
     COALESCE(SUM(CASE WHEN te.EntryType = 'Expense' THEN te.Amount ELSE 0 END), 0)
 FROM TransactionEntries te
 INNER JOIN Transactions t ON te.TransactionId = t.TransactionId
 WHERE te.AccountId = @AccountId AND t.TransactionDate < @FromDate";
-                        cmdA.Parameters.AddWithValue("@AccountId", a.AccountId);
-                        cmdA.Parameters.AddWithValue("@FromDate", from);
-                        decimal pe = Convert.ToDecimal(cmdA.ExecuteScalar());
+                        cmdPriorEntries.Parameters.AddWithValue("@AccountId", a.AccountId);
+                        cmdPriorEntries.Parameters.AddWithValue("@FromDate", from);
+                        decimal priorEntries = Convert.ToDecimal(cmdPriorEntries.ExecuteScalar());
 
-                        using var cmdInB = conn.CreateCommand();
-                        cmdInB.CommandText = @"
+                        using var cmdTrIn = conn.CreateCommand();
+                        cmdTrIn.CommandText = @"
 SELECT COALESCE(SUM(tr.ToAmount), 0)
 FROM Transfers tr
 INNER JOIN Transactions t ON tr.TransactionId = t.TransactionId
 WHERE tr.ToAccountId = @AccountId AND t.TransactionDate < @FromDate";
-                        cmdInB.Parameters.AddWithValue("@AccountId", a.AccountId);
-                        cmdInB.Parameters.AddWithValue("@FromDate", from);
-                        decimal pti = Convert.ToDecimal(cmdInB.ExecuteScalar());
+                        cmdTrIn.Parameters.AddWithValue("@AccountId", a.AccountId);
+                        cmdTrIn.Parameters.AddWithValue("@FromDate", from);
+                        decimal priorTransfersIn = Convert.ToDecimal(cmdTrIn.ExecuteScalar());
 
-                        using var cmdOutB = conn.CreateCommand();
-                        cmdOutB.CommandText = @"
+                        using var cmdTrOut = conn.CreateCommand();
+                        cmdTrOut.CommandText = @"
 SELECT COALESCE(SUM(tr.FromAmount), 0)
 FROM Transfers tr
 INNER JOIN Transactions t ON tr.TransactionId = t.TransactionId
 WHERE tr.FromAccountId = @AccountId AND t.TransactionDate < @FromDate";
-                        cmdOutB.Parameters.AddWithValue("@AccountId", a.AccountId);
-                        cmdOutB.Parameters.AddWithValue("@FromDate", from);
-                        decimal pto = Convert.ToDecimal(cmdOutB.ExecuteScalar());
-                        sumInitial += pe + pti - pto;
+                        cmdTrOut.Parameters.AddWithValue("@AccountId", a.AccountId);
+                        cmdTrOut.Parameters.AddWithValue("@FromDate", from);
+                        decimal priorTransfersOut = Convert.ToDecimal(cmdTrOut.ExecuteScalar());
+                        sumInitial += priorEntries + priorTransfersIn - priorTransfersOut;
                     }
                 }
 
@@ -1677,17 +1677,17 @@ ORDER BY TotalAmt DESC";
                 // Prior balance
                 if (fromDate.HasValue)
                 {
-                    using var cmd0 = conn.CreateCommand();
-                    cmd0.CommandText = @"
+                    using var cmdPriorEntries = conn.CreateCommand();
+                    cmdPriorEntries.CommandText = @"
 SELECT 
     COALESCE(SUM(CASE WHEN te.EntryType = 'Income' THEN te.Amount ELSE 0 END), 0) -
     COALESCE(SUM(CASE WHEN te.EntryType = 'Expense' THEN te.Amount ELSE 0 END), 0)
 FROM TransactionEntries te
 INNER JOIN Transactions t ON te.TransactionId = t.TransactionId
 WHERE te.AccountId = @AccountId AND t.TransactionDate < @FromDate";
-                    cmd0.Parameters.AddWithValue("@AccountId", a.AccountId);
-                    cmd0.Parameters.AddWithValue("@FromDate", from);
-                    decimal pe = Convert.ToDecimal(cmd0.ExecuteScalar());
+                    cmdPriorEntries.Parameters.AddWithValue("@AccountId", a.AccountId);
+                    cmdPriorEntries.Parameters.AddWithValue("@FromDate", from);
+                    decimal priorEntries = Convert.ToDecimal(cmdPriorEntries.ExecuteScalar());
 
                     using var cmdTrIn = conn.CreateCommand();
                     cmdTrIn.CommandText = @"
@@ -1697,7 +1697,7 @@ INNER JOIN Transactions t ON tr.TransactionId = t.TransactionId
 WHERE tr.ToAccountId = @AccountId AND t.TransactionDate < @FromDate";
                     cmdTrIn.Parameters.AddWithValue("@AccountId", a.AccountId);
                     cmdTrIn.Parameters.AddWithValue("@FromDate", from);
-                    decimal pti = Convert.ToDecimal(cmdTrIn.ExecuteScalar());
+                    decimal priorTransfersIn = Convert.ToDecimal(cmdTrIn.ExecuteScalar());
 
                     using var cmdTrOut = conn.CreateCommand();
                     cmdTrOut.CommandText = @"
@@ -1707,9 +1707,9 @@ INNER JOIN Transactions t ON tr.TransactionId = t.TransactionId
 WHERE tr.FromAccountId = @AccountId AND t.TransactionDate < @FromDate";
                     cmdTrOut.Parameters.AddWithValue("@AccountId", a.AccountId);
                     cmdTrOut.Parameters.AddWithValue("@FromDate", from);
-                    decimal pto = Convert.ToDecimal(cmdTrOut.ExecuteScalar());
+                    decimal priorTransfersOut = Convert.ToDecimal(cmdTrOut.ExecuteScalar());
 
-                    initialBalance += pe + pti - pto;
+                    initialBalance += priorEntries + priorTransfersIn - priorTransfersOut;
                 }
 
                 // Current range

@@ -122,12 +122,12 @@ namespace PersonalFinanceManager.Views
             {
                 // The date stamp only fills in the suggested file name; the user can change it in
                 // the dialog.
-                string finalFileName = $"إحصائية_التصنيفات_{DateTime.Now:yyyyMMdd}.xlsx";
+                string defaultFileName = $"إحصائية_التصنيفات_{DateTime.Now:yyyyMMdd}.xlsx";
 
                 SaveFileDialog dlg = new SaveFileDialog
                 {
                     Filter = "ملف مصنف Excel حقيقي (*.xlsx)|*.xlsx|جميع الملفات (*.*)|*.*",
-                    FileName = finalFileName,
+                    FileName = defaultFileName,
                     Title = "تصدير إحصائيات التصنيفات إلى Excel (.xlsx)"
                 };
 
