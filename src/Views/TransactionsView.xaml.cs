@@ -42,7 +42,7 @@ namespace PersonalFinanceManager.Views
                 if (CmbFilterAccount != null && (CmbFilterAccount.ItemsSource == null || !_isInitializingFilters))
                 {
                     _isInitializingFilters = true;
-                    // AccountId 0 is the "all accounts" entry; line 171 turns any value of 0 or
+                    // AccountId 0 is the "all accounts" entry; the filter read below turns any value of 0 or
                     // less into a null filter, so this entry never reaches the repository as an
                     // id.
                     var filterAcctList = new List<FinancialAccount> { new FinancialAccount() { AccountId = 0, AccountName = "جميع الحسابات" } };
