@@ -1499,7 +1499,7 @@ VALUES (@From, @To, @Rate, @RateDate, @Source)";
         }
 
         // ==========================================================
-        // 10. FINANCIAL TELEMETRY TILES DASHBOARD METRICS
+        // 10. DASHBOARD METRICS
         // ==========================================================
         public (decimal Income, decimal Expense) GetMonthlyCashFlow()
         {
@@ -1930,7 +1930,6 @@ WHERE 1=1";
             using var transaction = conn.BeginTransaction();
             try
             {
-                long debtId = 0;
                 using (var cmdDebt = conn.CreateCommand())
                 {
                     cmdDebt.Transaction = transaction;
@@ -1947,7 +1946,7 @@ SELECT last_insert_rowid();";
                     cmdDebt.Parameters.AddWithValue("@RemainingAmount", originalAmount);
                     cmdDebt.Parameters.AddWithValue("@DueDate", string.IsNullOrWhiteSpace(dueDate) ? DBNull.Value : (object)dueDate.Trim());
                     cmdDebt.Parameters.AddWithValue("@Notes", string.IsNullOrWhiteSpace(notes) ? DBNull.Value : (object)notes.Trim());
-                    debtId = System.Convert.ToInt64(cmdDebt.ExecuteScalar());
+                    cmdDebt.ExecuteScalar();
                 }
 
                 // تسجيل حركة مالية تلقائية في كشف الحساب 
@@ -2440,7 +2439,6 @@ WHERE 1=1";
                 decimal totalAmount = goldCost + makingCost + fees + tax;
 
                 // 1. سجل الحركة في الذهب
-                long txId = 0;
                 using (var cmdGoldTx = conn.CreateCommand())
                 {
                     cmdGoldTx.Transaction = transaction;
@@ -2460,7 +2458,7 @@ SELECT last_insert_rowid();";
                     cmdGoldTx.Parameters.AddWithValue("@Total", totalAmount);
                     cmdGoldTx.Parameters.AddWithValue("@AccountId", accountId);
                     cmdGoldTx.Parameters.AddWithValue("@Notes", string.IsNullOrWhiteSpace(notes) ? DBNull.Value : (object)notes.Trim());
-                    txId = System.Convert.ToInt64(cmdGoldTx.ExecuteScalar());
+                    cmdGoldTx.ExecuteScalar();
                 }
 
                 // 2. تحديث وزن الأصل في جدول GoldAssets
